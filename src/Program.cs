@@ -761,7 +761,7 @@ namespace LauncherNet
                 Console.WriteLine("(dry-run: 실행하지 않음)");
                 return 0;
             }
-            if (plan.Check != LaunchCheck.Ok)
+            if (plan.Check != LaunchCheck.Ready)
             {
                 Console.Error.WriteLine("[FAIL] 실행하지 않았습니다.");
                 return 3;

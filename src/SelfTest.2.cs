@@ -299,7 +299,7 @@ namespace LauncherNet
                 // LastQuery shows that only the version parameter was added and that the request
                 // was a GET.
                 var ok = LoginEndpoint.Query(server.Base + "open", 1109, 3000);
-                Check(ok.Reached && ok.Info.Open && ok.Info.PatchUrl == "https://game.example/patch/win/"
+                Check(ok.Reached && ok.Info.Open && ok.Info.PatchUrl == "https://patch.example/patch/win/"
                       && server.LastQuery == "?v=1109" && server.LastMethod == "GET",
                     "200 open=true: GET ?v=1109, patchUrl 받음", ok.Error + " " + server.LastQuery + " " + server.LastMethod);
 
@@ -575,15 +575,15 @@ namespace LauncherNet
 
             // 소식 주소: setup.ini [Client] NewsUrl 로 바꾼다
             var folder = new GameFolder(NewDir("newsurl"));
-            Check(folder.NewsUrl == "https://game.example/new",
-                "소식 주소는 옛 주소 https://game.example/new", folder.NewsUrl);
+            Check(folder.NewsUrl == "https://portal.example/new",
+                "소식 주소는 옛 주소 https://portal.example/new", folder.NewsUrl);
             WriteIni(folder, "[Client]\r\nNewsUrl=http://127.0.0.1:18082/n\r\n");
             Check(folder.NewsUrl == "http://127.0.0.1:18082/n",
                 "setup.ini [Client] NewsUrl 재정의", folder.NewsUrl);
             // A rejected override falls back to the built-in address, not to the previously
             // written value.
             WriteIni(folder, "[Client]\r\nNewsUrl=calc.exe\r\n");
-            Check(folder.NewsUrl == "https://game.example/new",
+            Check(folder.NewsUrl == "https://portal.example/new",
                 "http(s) 가 아닌 NewsUrl 은 무시", folder.NewsUrl);
         }
     }

@@ -14,8 +14,8 @@ namespace LauncherNet
         Section("계정 / 비밀번호 버튼: 주소 / 환경별 보임 / 켜짐");
 
         // 1) 주소.
-        Check(Ui.LauncherRules.DefaultNewAccountUrl == "https://mog.zenvimex.com/member/add"
-            && Ui.LauncherRules.DefaultChangePasswordUrl == "https://mog.zenvimex.com/member/password",
+        Check(Ui.LauncherRules.DefaultNewAccountUrl == "https://portal.example/member/add"
+            && Ui.LauncherRules.DefaultChangePasswordUrl == "https://portal.example/member/password",
             "옛 주소 그대로 (member/add, member/password)", "다름");
 
         // ResolveUrl: 비어 있거나 다른 종류 주소로 적은 실수에 앱이 죽지 않고 기본 주소로 넘어갑니다.
@@ -102,10 +102,10 @@ namespace LauncherNet
                     continue;   // 확인된 잔여물은 다음 실행에서 쓰는 재료이므로 비교 대상이 아니다.
                 // The key is the path minus the root prefix. This relies on GetFiles returning
                 // paths that start with the exact root string passed in.
-                d[f.Substring(root.Length)] = PatchCore.HashUtil.Sha256HexOfFile(f);
+                d[f.Substring(root.Length).Replace('/', '\\')] = PatchCore.HashUtil.Sha256HexOfFile(f);
             }
             foreach (string dir in Directory.GetDirectories(root, "*", SearchOption.AllDirectories))
-                d[dir.Substring(root.Length) + "\\"] = "(dir)";
+                d[dir.Substring(root.Length).Replace('/', '\\') + "\\"] = "(dir)";
             return d;
         }
 
@@ -401,6 +401,8 @@ namespace LauncherNet
             Dictionary<string, byte[]> files = SampleFiles();
             Install(fx, 1111, files);
             string target = fx.Local("Client.exe");
+            // Mono 는 mtime 을 µs 까지만 되돌린다 — 되돌릴 수 있는 값으로 맞춰 상태에 먼저 기록한다 (Windows 에서는 그대로).
+            File.SetLastWriteTimeUtc(target, File.GetLastWriteTimeUtc(target)); fx.Make(false, false).Run();
             DateTime originalMtime = File.GetLastWriteTimeUtc(target);
             byte[] corrupted = (byte[])files["Client.exe"].Clone();
             // XOR with 0xFF changes byte 100 but keeps the length at 5000.

@@ -234,7 +234,7 @@ namespace LauncherNet
 
         // 입력 파일들을 fastest 압축 zip 으로 묶어 partSize 크기 조각으로 잘라 PatchServer 로 내보낸다
         // zipContent 가 있으면 loose blob(입력 files)와 zip 안 내용을 따로 만든다
-        private static PatchCore.Manifest PublishPacked(PatchFixture fx, long version, IDictionary<string, byte[]> files, int partSize, IDictionary<string, byte[]> zipContent = null)
+        private static PatchCore.Manifest PublishPacked(PatchFixture fx, long version, IDictionary<string, byte[]> files, int partSize = 60000, IDictionary<string, byte[]> zipContent = null)
         {
             var m = fx.Publish(version, files);
             var source = zipContent ?? files;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using LauncherNet.Core;
-using LauncherNet.Http;
 using LauncherNet.Ui;
 
 
@@ -16,7 +15,6 @@ namespace LauncherNet
         private static int _pass;
         private static int _skip;
         private static string _temp;
-        private const string PackId = "0123abcd";
 
         public static int Run()
         {

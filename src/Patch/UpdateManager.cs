@@ -926,11 +926,11 @@ namespace LauncherNet.Patch
         /// </summary>
         private void RemoveEmptyParents(string deletedFile)
         {
-            string root = Path.GetFullPath(RootPath).TrimEnd('\\');
+            string root = Path.GetFullPath(RootPath).TrimEnd(Path.DirectorySeparatorChar);
             string dir = Path.GetDirectoryName(deletedFile);
             // This climbs only while the folder is strictly inside the game folder, so the game
             // folder itself is never removed. It stops at the first non-empty folder or error.
-            while (!string.IsNullOrEmpty(dir) && dir.Length > root.Length && dir.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+            while (!string.IsNullOrEmpty(dir) && dir.Length > root.Length && dir.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
