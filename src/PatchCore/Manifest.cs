@@ -50,7 +50,7 @@ namespace PatchCore
     /// <summary>manifest.json 읽기·쓰기 (UTF-8 JSON, 소문자 키).</summary>
     public static class ManifestJson
     {
-        private static JavaScriptSerializer NewSerializer()
+        internal static JavaScriptSerializer NewSerializer()
         {
             // 매니페스트 크기 제한은 받는 쪽(HttpDownloader.MaxManifestBytes)이 맡는다.
             return new JavaScriptSerializer { MaxJsonLength = int.MaxValue };

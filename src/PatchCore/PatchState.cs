@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using System.Web.Script.Serialization;
 
 namespace PatchCore
 {
@@ -31,7 +30,7 @@ namespace PatchCore
             try
             {
                 if (!File.Exists(path)) return st;
-                var root = (IDictionary<string, object>)NewSerializer().DeserializeObject(File.ReadAllText(path, Encoding.UTF8));
+                var root = (IDictionary<string, object>)ManifestJson.NewSerializer().DeserializeObject(File.ReadAllText(path, Encoding.UTF8));
                 st.Version = Convert.ToInt64(root["version"], CultureInfo.InvariantCulture);
                 foreach (IDictionary<string, object> o in (IEnumerable)root["files"])
                 {
@@ -55,7 +54,7 @@ namespace PatchCore
             foreach (StateFile f in Files)
                 files.Add(new Dictionary<string, object> { { "path", f.Path }, { "size", f.Size }, { "mtime", f.MtimeUtcTicks }, { "sha256", f.Sha256 } });
             var root = new Dictionary<string, object> { { "version", Version }, { "files", files } };
-            byte[] bytes = new UTF8Encoding(false).GetBytes(NewSerializer().Serialize(root));
+            byte[] bytes = new UTF8Encoding(false).GetBytes(ManifestJson.NewSerializer().Serialize(root));
             string tmp = path + ".tmp";
             using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
@@ -82,10 +81,5 @@ namespace PatchCore
         }
 
         public void InvalidateIndex() { _index = null; }
-
-        private static JavaScriptSerializer NewSerializer()
-        {
-            return new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-        }
     }
 }

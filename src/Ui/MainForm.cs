@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using LauncherNet.Core;
@@ -412,7 +411,7 @@ namespace LauncherNet.Ui
         public void ApplyDemoState(string state)
         {
             const string server = "Sample";
-            _news.ShowHtml(SampleNews());
+            _news.ShowHtml(SelfTest.NewsSample());
             _patching = state == "patching";
             ApplyButtons();
             switch (state)
@@ -444,13 +443,6 @@ namespace LauncherNet.Ui
                         + LauncherRules.HideServerAddresses("manifest.sig 확인 실패 (192.168.0.10:9878)"));
                     break;
             }
-        }
-
-        private static string SampleNews()
-        {
-            using (Stream s = typeof(MainForm).Assembly.GetManifestResourceStream(LauncherBitmaps.ResourcePrefix + "news-sample.html"))
-            using (var r = new StreamReader(s, Encoding.UTF8))
-                return r.ReadToEnd();
         }
     }
 }

@@ -38,7 +38,7 @@ static class PatchSite
         foreach (string rel in paths)
         {
             byte[] data = File.ReadAllBytes(Path.Combine(src, rel));
-            string sha = HashUtil.ToHex(System.Security.Cryptography.SHA256.Create().ComputeHash(data));
+            string sha = HashUtil.Sha256Hex(new MemoryStream(data));
             string blob = Path.Combine(site, PathRules.BlobRelativePath(sha));
             Directory.CreateDirectory(Path.GetDirectoryName(blob));
             using (var fs = File.Create(blob))
@@ -65,7 +65,7 @@ static class PatchSite
                 Array.Copy(all, off, part, 0, part.Length);
                 string name = "pack_" + id + "_" + n.ToString("D3") + ".zip";
                 File.WriteAllBytes(Path.Combine(downloads, name), part);
-                m.Packs.Parts.Add(new ManifestPackPart { Name = name, Size = part.Length, Sha256 = HashUtil.ToHex(System.Security.Cryptography.SHA256.Create().ComputeHash(part)) });
+                m.Packs.Parts.Add(new ManifestPackPart { Name = name, Size = part.Length, Sha256 = HashUtil.Sha256Hex(new MemoryStream(part)) });
             }
         }
 
