@@ -706,10 +706,10 @@ namespace LauncherNet
             for (int i = 1; i < args.Length; i++)
             {
                 // "--" is checked before the switch, so it is not rejected as an unknown option.
-                // Everything after it is joined with single spaces.
+                // Everything after it is joined as the window joins its client arguments.
                 if (args[i] == "--")
                 {
-                    extra = string.Join(" ", args, i + 1, args.Length - i - 1);
+                    extra = LauncherRules.JoinExtraArgs(args, i + 1);
                     break;
                 }
                 switch (args[i].ToLowerInvariant())

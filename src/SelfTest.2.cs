@@ -416,7 +416,8 @@ namespace LauncherNet
             // and the run button label, must come from the built-in defaults, not stay empty.
             messages.ApplyOverrides(Encoding.ASCII.GetBytes("a\nb\n"), Encoding.ASCII);
             Check(messages.Get(LoginMsg.ServerClosed) == "월드서버가 닫혀있어 함께하기 기능은 사용할 수 없습니다."
-                  && messages.Get(LoginMsg.ButtonRun) == "실행",
+                  && messages.Get(LoginMsg.ButtonRun) == "실행"
+                  && messages.Get(LoginMsg.PatchInProgress) == d[16],
                 "옛 Message.dat(줄이 모자람)여도 새 문구는 기본값", messages.Get(LoginMsg.ButtonRun));
         }
 
@@ -499,7 +500,8 @@ namespace LauncherNet
                 "견본 페이지(news-sample/new.html)가 실행 파일에 들어 있음", "없음");
 
             // 견본 페이지를 그려서 글자(어두운 점)가 나오는지 본다
-            var bmp = new Bitmap(HtmlRender.RenderToImage(html, new Size(380, 140), SystemColors.Window));
+            Bitmap bmp;
+            using (Image img = HtmlRender.RenderToImage(html, new Size(380, 140), SystemColors.Window)) bmp = new Bitmap(img);
             int dark = 0;
             for (int y = 0; y < bmp.Height; y += 2)
             {
@@ -518,6 +520,7 @@ namespace LauncherNet
             }
             Check(dark > 100, "견본 페이지가 글자로 그려짐 (어두운 점 " + dark + ")",
                 "거의 빈 그림");
+            bmp.Dispose();
 
             // NewsView: 그림판이 패널 안에 들어가고 Dispose 하면 치워진다
             var pan = new System.Windows.Forms.Panel();

@@ -386,7 +386,7 @@ namespace LauncherNet
                 string publicKey, secretKey;
                 // The signature below uses a freshly generated key pair, not fx2's. It therefore
                 // cannot verify under fx2.PublicKey, while the manifest itself is well formed.
-                PatchCore.KeyGen.Generate(out publicKey, out secretKey);
+                PatchCore.KeyGen.Generate(out secretKey, out publicKey);
                 Dictionary<string, byte[]> bad1 = new Dictionary<string, byte[]>() { { "Client.exe", Bytes(7, 500) } };
                 Dictionary<string, byte[]> bad2 = new Dictionary<string, byte[]>() { { "Client.exe", Bytes(8, 600) }, { "Evil.bin", Bytes(9, 100) } };
                 fx2.Publish(10, bad1);
@@ -411,7 +411,7 @@ namespace LauncherNet
                     if (kv.Key.StartsWith("blobs/", StringComparison.Ordinal))
                         srv.Files[kv.Key] = kv.Value;
                 srv.Files["manifest.json"] = goodManifest;
-                srv.Files["manifest.sig"] = Encoding.UTF8.GetBytes(ManifestSigner.Sign(goodManifest, publicKey));
+                srv.Files["manifest.sig"] = Encoding.UTF8.GetBytes(ManifestSigner.Sign(goodManifest, secretKey));
                 // 200 경로: 서명이 틀림
                 UpdateResult rBad = mk2().Run();
                 Check(rBad.Status == UpdateStatus.Failed && rBad.Error.Contains("서명이 올바르지 않습니다")

@@ -62,7 +62,7 @@ namespace LauncherNet.Ui
             // 17번 이후 문구가 비어 있으면 번들 기본값을 쓴다.
             string overridden = _text[(int)id];
             // Only entries 17 and above fall back to defaults. Lower entries can stay empty.
-            if (string.IsNullOrEmpty(overridden) && (int)id >= 17)
+            if (string.IsNullOrEmpty(overridden) && (int)id >= 16)
                 return Defaults()[(int)id];
             return overridden;
         }
