@@ -18,4 +18,4 @@ standin_login "$P/site" true "Stand-in login endpoint on 127.0.0.1:$PORT"
 standin_game "$P/game" yes
 echo "stand-in site: http://127.0.0.1:$PORT/ (edit $P/site/login.json), patch key: $PUBKEY"
 run=(env MONO_IOMAP=all mono "$OUT/Login.exe" --folder "$P/game" "$@")
-if [ -n "${DISPLAY:-}" ]; then "${run[@]}"; else xvfb-run -a "${run[@]}"; fi
+if [ -n "${DISPLAY:-}" ]; then "${run[@]}"; else xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" "${run[@]}"; fi
