@@ -65,9 +65,9 @@ namespace LauncherNet
         }
     }
 
-        // ------------------------------------------------------------------ 패치 V3
+        // ------------------------------------------------------------------ 패치
 
-        private static void RunPatchV3Tests()
+        private static void RunPatchTests()
         {
             Guarded(PatchSignature);
             Guarded(PatchFullInstallAndRerun);
@@ -140,7 +140,7 @@ namespace LauncherNet
             return string.Join(", ", list.ToArray());
         }
 
-        /// <summary>이름과 내용이 F-14 케이스(한글 / 깊은 폴더 / 0바이트 / 같은 내용 둘)를 모두 포함하는 fixture.</summary>
+        /// <summary>이름과 내용이 한글 / 깊은 폴더 / 0바이트 / 같은 내용 둘을 모두 포함하는 fixture.</summary>
         private static Dictionary<string, byte[]> SampleFiles()
         {
             // Both dup entries share one array, so they have the same hash and point at one blob.
@@ -183,13 +183,13 @@ namespace LauncherNet
             return fx.Make(false, false).Run();
         }
 
-        // ---- 서명 확인 (F-11 / F-13) ------------------------------------------
+        // ---- 서명 확인 ------------------------------------------
 
         private static void PatchSignature()
         {
             Section("패치 V3: 서명 확인 (실패하면 아무것도 받지 않고 로컬은 그대로)");
 
-            // 1) 기본 공개키. 런처 소스에 들어 간 것과 같아야 합니다 (F-11).
+            // 1) 기본 공개키. 런처 소스에 들어 간 것과 같아야 합니다.
             Check(new UpdateManager().PublicKeyBase64 == "ONEO847zQmr3AhVvrzTrKaBmnKfBs19+9IZY4ZTFBTU4pIQC+cUpMAEaKyd0jX7j3MNK5ZfeHml3WU/L/SMPnw==",
                 "PublicKeyBase64 기본값 = 내장 상수", "다름");
 
@@ -258,7 +258,7 @@ namespace LauncherNet
                     what + ": 로컬 파일 그대로 (상태 파일도 없음)", "바뀜");
             };
 
-            // 3) 매니페스트 변조 (F-13).
+            // 3) 매니페스트 변조.
             List<byte> tamperedManifest = new List<byte>(validManifest);
             // One trailing space can leave the JSON parseable while changing its bytes, so only
             // the signature check can reject it.
@@ -284,7 +284,7 @@ namespace LauncherNet
             PatchCore.KeyGen.Generate(out otherPrivate, out otherPublic);
             expectFail("다른 공개키", () => { UpdateManager m = fx.Make(false, false); m.PublicKeyBase64 = otherPublic; return m; }, "서명이 올바르지 않습니다");
 
-            // 7) 공개키 미설정 — 아무것도 하지 않고 실패 (F-11).
+            // 7) 공개키 미설정 — 아무것도 하지 않고 실패.
             expectFail("공개키 미설정", () => { UpdateManager m = fx.Make(false, false); m.PublicKeyBase64 = ""; return m; }, "공개키가 설정되지 않았습니다");
             // The missing-key check has to happen before the manifest is fetched. expectFail
             // cleared the stats, so any request at all fails this.
@@ -298,7 +298,7 @@ namespace LauncherNet
                 "정상 서명: 성공하고 파일이 바뀜", ok.Status + " " + ok.Error);
         }
 
-        // ---- 전체 설치와 재실행 (F-14 케이스 1~3) -----------------------------
+        // ---- 전체 설치와 재실행 -----------------------------
 
         private static void PatchFullInstallAndRerun()
         {
@@ -392,7 +392,7 @@ namespace LauncherNet
             foreach (UpdateStage s in stages) { yield return s.ToString(); }
         }
 
-        // ---- 일반 모드 / 검사 모드 (F-4) --------------------------------------
+        // ---- 일반 모드 / 검사 모드 --------------------------------------
 
         private static void PatchCheckModeVsNormalMode()
         {
@@ -446,7 +446,7 @@ namespace LauncherNet
                 "일반 모드: mtime 이 달라 캐시가 무효면 해시를 새로 계산해 잡음", mtimeDiff.Status + " " + mtimeDiff.DownloadedCount);
         }
 
-        // ---- dry-run (F-9) ----------------------------------------------------
+        // ---- dry-run ----------------------------------------------------
 
         private static void PatchDryRun()
         {
@@ -466,7 +466,7 @@ namespace LauncherNet
                 "dry-run: blob 을 받지 않고 폴더 / 상태 / version.dat 가 그대로", Join(fx.Server.Requests));
         }
 
-        // ---- 깨진 blob (F-14 케이스 4 / 9) ------------------------------------
+        // ---- 깨진 blob ------------------------------------
 
         private static void PatchBrokenBlob()
         {

@@ -148,7 +148,7 @@ namespace LauncherNet {
                 // Each fixture gets its own key pair, so signatures from one test never verify in
                 // another.
                 KeyGen.Generate(out PrivateKey, out PublicKey);
-                Folder = new GameFolder(NewDir("patch3\\" + name));
+                Folder = new GameFolder(NewDir("patch\\" + name));
             }
 
             /// <summary>

@@ -252,7 +252,7 @@ namespace LauncherNet
                   && !Directory.Exists(fx.Local("Empty/Chain")) && !Directory.Exists(fx.Local("Empty")) && Directory.Exists(fx.Folder.Root),
                   "삭제: 비게 된 하위 폴더 / 상위 폴더가 정리되고 게임 폴더는 남음", r4.Status + " " + r4.Error);
             // 경로 이탈 항목(상태 파일을 변조한 경우)은 지우지 않는다.
-            string victim = Path.Combine(_temp, "patch3\\outside_victim.txt");
+            string victim = Path.Combine(_temp, "patch\\outside_victim.txt");
             File.WriteAllText(victim, "do not delete");
             PatchState badState = PatchState.Load(fx.StatePath);
             badState.Files.Add(new StateFile { Path = "../outside_victim.txt", Size = 1, MtimeUtcTicks = 1, Sha256 = new string('0', 64) });

@@ -166,7 +166,7 @@ namespace LauncherNet
 
             try
             {
-                string dir = NewDir(@"patch3\http");
+                string dir = NewDir(@"patch\http");
                 string dest = Path.Combine(dir, "file.part");
                 string url = prefix + "blob.gz";
 

@@ -31,7 +31,7 @@ namespace LauncherNet
                 Guarded(ClientCommandLine);
                 // These three run without Guarded. An exception from them leaves Run through the
                 // finally below, and no summary line is printed.
-                RunPatchV3Tests();
+                RunPatchTests();
                 RunPatchNetTests();
                 RunPatchPackTests();
                 Guarded(MessageDatOverride);

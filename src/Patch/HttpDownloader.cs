@@ -10,7 +10,7 @@ using System.Threading;
 namespace LauncherNet.Patch
 {
     /// <summary>
-    /// HTTP 파일 다운로드 공용 모듈 (SPEC 7).
+    /// HTTP 파일 다운로드 공용 모듈.
     ///  - WebClient / HttpClient 대신 HttpWebRequest 를 직접 사용한다.
     ///  - 사내망 목적지는 프록시를 거치지 않고 바로 연결한다 (NetLog 로 기록).
     ///  - 캐시를 쓰지 않는다 (OS 캐시가 옛 파일을 돌려주지 않도록 NoCacheNoStore).
@@ -475,7 +475,7 @@ namespace LauncherNet.Patch
     }
 
     /// <summary>
-    /// 다운로드 로그 (temp/launcher_net.log, SPEC 7.2).
+    /// 다운로드 로그 (temp/launcher_net.log).
     /// 기록 직전에 로그가 MaxBytes 를 넘었으면 지우고 새로 쓴다.
     /// </summary>
     public static class NetLog
@@ -488,7 +488,7 @@ namespace LauncherNet.Patch
         /// 256 * 1024 = 262,144 bytes. The check happens before appending, so the file can exceed
         /// this by one line.
         /// </summary>
-        public const long MaxBytes = 256 * 1024; /// SPEC 7.2: 다운로드 로그는 256KB 이하로 유지
+        public const long MaxBytes = 256 * 1024; // 다운로드 로그는 256KB 이하로 유지
 
         /// <summary>
         /// This lock serializes writers within this process only.

@@ -31,7 +31,7 @@ namespace LauncherNet.Patch
         public const int MaxAttempts = 6;
         /// <summary>받은 뒤 제자리에 없을 수 있는 일회성 파일.</summary>
         public static readonly string[] OneShotFiles = new[] { LoginNewName, "lc2.new" };
-        // ---- 매니페스트 캐시 (#49) ----
+        // ---- 매니페스트 캐시 ----
         /// <summary>이전 세션의 manifest.json·manifest.sig·ETag 를 재사용해 본문 재전송을 막는다. false 면 항상 새로 받는다.</summary>
         public bool UseManifestCache = true;
 
@@ -112,7 +112,7 @@ namespace LauncherNet.Patch
 
         public Action<UpdateProgress> Progress;
         private long _downloadedBytes;
-        private volatile bool _abort;   // 내려받기 중 실패해 다른 스레드도 더 받지 않게 한다(#60)
+        private volatile bool _abort;   // 내려받기 중 실패해 다른 스레드도 더 받지 않게 한다
 
         /// <summary>
         /// Steps run in order: manifest, compare, deletes planned, pack or loose download, install,
@@ -132,7 +132,7 @@ namespace LauncherNet.Patch
             try
             {
                 var manifest = LoadManifest();
-                // 이 OS 에 맞지 않는 파일은 처음부터 없는 것으로 친다(#62).
+                // 이 OS 에 맞지 않는 파일은 처음부터 없는 것으로 친다.
                 // 비교·삭제·상태 저장 전부 이 목록을 쓰므로 한 곳에서 거르면 된다.
                 var platformSkipped = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 manifest.Files = PlatformTag.Filter(manifest.Files, Is64Os, platformSkipped);
@@ -151,7 +151,7 @@ namespace LauncherNet.Patch
                 var newState = new PatchState { Version = manifest.Version };
 
                 CompareFiles(manifest, previous, result, newState);
-                // 이 OS 에서 받지 않는 파일의 상태는 유지한다 — 다른 OS 에서 갱신하던 설정을 지우지 않는다(#62).
+                // 이 OS 에서 받지 않는 파일의 상태는 유지한다 — 다른 OS 에서 갱신하던 설정을 지우지 않는다.
                 foreach (string keep in platformSkipped)
                 {
                     // Only paths that had a previous entry carry over; nothing is invented for
@@ -361,7 +361,7 @@ namespace LauncherNet.Patch
             return parsed;
         }
 
-        /// <summary>캐시한 ETag 로 조건부 요청을 한다(#49). 304 면 null 을 돌려준다.</summary>
+        /// <summary>캐시한 ETag 로 조건부 요청을 한다. 304 면 null 을 돌려준다.</summary>
         private byte[] FetchManifestBytes(string cachedEtag, out string newEtag, out long wire)
         {
             string url = CombineUrl(ServerPath, ManifestName);
@@ -380,7 +380,7 @@ namespace LauncherNet.Patch
             return body;
         }
 
-        // ---------------- 매니페스트 캐시 파일 (#49) ----------------
+        // ---------------- 매니페스트 캐시 파일 ----------------
 
         private string CachePath(string name) { return Path.Combine(RootPath, name); }
 
@@ -478,7 +478,7 @@ namespace LauncherNet.Patch
             _plan.Clear();
             int total = manifest.Files.Count;
 
-            // 파일마다 보고하지 않고 100ms 마다 보고한다(#50).
+            // 파일마다 보고하지 않고 100ms 마다 보고한다.
             var sw = Stopwatch.StartNew();
             // Starting at -1000 makes the first time check pass as well.
             long lastMs = -1000;
@@ -606,7 +606,7 @@ namespace LauncherNet.Patch
                     ClearBlockingAttributes(temp);
                     Directory.CreateDirectory(Path.GetDirectoryName(temp));
                     File.WriteAllBytes(temp, new byte[0]);
-                    // 크기 0이어도 해시를 확인한다(#35).
+                    // 크기 0이어도 해시를 확인한다.
                     if (!string.Equals(HashUtil.Sha256HexOfFile(temp), item.File.Sha256, StringComparison.Ordinal))
                         throw new InvalidDataException("받은 내용이 패치 목록과 다릅니다: " + item.File.Path + " (빈 파일 해시 불일치)");
                     staged.Add(new DownloadedFile { File = item.File, Target = item.Target, Temp = temp });
@@ -623,7 +623,7 @@ namespace LauncherNet.Patch
                     lock (_tempLock) { verified = _preVerified.Contains(temp); }
                     try
                     {
-                        // 이미 검증한 파일은 크기만, 그 밖의 파일은 해시까지 확인한다(#35).
+                        // 이미 검증한 파일은 크기만, 그 밖의 파일은 해시까지 확인한다.
                         reuse = verified
                             ? new FileInfo(temp).Length == item.File.Size
                             : new FileInfo(temp).Length == item.File.Size
@@ -679,7 +679,7 @@ namespace LauncherNet.Patch
                     string.Format("({0}/{1}) {2}", f, count, DisplayPath(queue[i].File.Path)));
             };
 
-            // 스레드 하나가 받다 잘못되면 나머지도 받지 않도록 플래그를 둔다(#60).
+            // 스레드 하나가 받다 잘못되면 나머지도 받지 않도록 플래그를 둔다.
             int next = -1;
             Exception firstError = null;
             _abort = false;
@@ -818,7 +818,7 @@ namespace LauncherNet.Patch
                 {
                     last = ex;
                     TryDelete(temp);
-                    // 내용이 틀린 조각은 이어받지 않고 처음부터 다시 받는다(#35).
+                    // 내용이 틀린 조각은 이어받지 않고 처음부터 다시 받는다.
                     if (badData || ex is InvalidDataException) TryDelete(download);
                 }
                 // There is no wait after the final attempt.

@@ -80,7 +80,7 @@ namespace LauncherNet.Ui
             return Notice.None;
         }
 
-        /// <summary>실행은 항상 켜 둔다. 확인 중이거나 설정/패치 스레드가 도는 동안만 설정을 멈춘다(spec §6.1).</summary>
+        /// <summary>실행은 항상 켜 둔다. 확인 중이거나 설정/패치 스레드가 도는 동안만 설정을 멈춘다.</summary>
         public static ButtonState DecideButtons(bool patching, bool setupRunning)
         {
             return new ButtonState { RunEnabled = true, ExitEnabled = true, SettingsEnabled = !patching && !setupRunning };
