@@ -46,7 +46,7 @@ namespace LauncherNet
             AttachParentConsole();
 
             // 첫 인자가 "Login" 이면 떼어 내고, 명령이 아니면 항상 런처 창을 연다.
-            bool forceTemp = false;
+            bool forceUi = false;
             // A leading "Login" is removed. After that, any first argument that is not a command
             // opens the window and goes to the client as extra arguments. Without it, an unknown
             // first word prints usage and exits with 2.
@@ -55,7 +55,7 @@ namespace LauncherNet
                 string[] trimmed = new string[args.Length - 1];
                 Array.Copy(args, 1, trimmed, 0, trimmed.Length);
                 args = trimmed;
-                forceTemp = true;
+                forceUi = true;
             }
 
             try
@@ -63,7 +63,7 @@ namespace LauncherNet
                 bool hasCli = args.Length > 0 && IsOneOf(args[0], CliVerbs);
                 // Commands win over window options. "help" is a command, but no case below handles
                 // it, so it falls through to default: usage and exit 2.
-                if (args.Length == 0 || (!hasCli && (forceTemp || IsOneOf(args[0], UiOptions))))
+                if (args.Length == 0 || (!hasCli && (forceUi || IsOneOf(args[0], UiOptions))))
                     return RunUi(args);
 
                 switch (args[0].ToLowerInvariant())
@@ -348,29 +348,29 @@ namespace LauncherNet
         // 필요하면 창을 그림으로 저장한 뒤 스스로 끝낸다.
         private static void ExitAfter(MainForm form, Stopwatch clk, int seconds, string shotPath)
         {
-            long _lastHeartbeat = -1;
-            long _maxGap = 0;
-            int _beatCount = 0;
+            long lastHeartbeat = -1;
+            long maxGap = 0;
+            int beatCount = 0;
 
             System.Windows.Forms.Timer heartbeat = new System.Windows.Forms.Timer();
             heartbeat.Interval = 50;
             heartbeat.Tick += delegate
             {
                 long now = clk.ElapsedMilliseconds;
-                if (_lastHeartbeat >= 0)
+                if (lastHeartbeat >= 0)
                 {
-                    long gap = now - _lastHeartbeat;
-                    if (gap > _maxGap) _maxGap = gap;
+                    long gap = now - lastHeartbeat;
+                    if (gap > maxGap) maxGap = gap;
                 }
-                _lastHeartbeat = now;
-                _beatCount += 1;
+                lastHeartbeat = now;
+                beatCount += 1;
                 // 1000L keeps the multiplication in long. With int, any seconds above 2147483
                 // would overflow.
                 if (now < seconds * 1000L) return;
 
                 heartbeat.Stop();
                 form.Log(string.Format(CultureInfo.InvariantCulture,
-                    "ui heartbeat: {0} ticks, longest gap {1} ms", _beatCount, _maxGap));
+                    "ui heartbeat: {0} ticks, longest gap {1} ms", beatCount, maxGap));
                 form.Log("final status: " + form.StatusText);
                 if (shotPath != null)
                 {

@@ -282,44 +282,44 @@ namespace LauncherNet
 
             // On a 32-bit OS the x64 entry is left out of the list: 3 entries minus 1 skipped
             // gives 2, and both are downloaded.
-            var r1 = fx.Make(false, false); r1.Is64Os = false;
-            var o1 = r1.Run();
-            Check(o1.Status == UpdateStatus.Success && o1.PlatformSkippedCount == 1 && o1.ManifestFileCount == 2 && o1.DownloadedCount == 2,
-                  "32비트 OS: 성공, 건너뜀 1 / 목록 2 / 받음 2", o1.Status + " " + o1.Error + " / " + o1.PlatformSkippedCount + " " + o1.ManifestFileCount + " " + o1.DownloadedCount);
+            var m1 = fx.Make(false, false); m1.Is64Os = false;
+            var r1 = m1.Run();
+            Check(r1.Status == UpdateStatus.Success && r1.PlatformSkippedCount == 1 && r1.ManifestFileCount == 2 && r1.DownloadedCount == 2,
+                  "32비트 OS: 성공, 건너뜀 1 / 목록 2 / 받음 2", r1.Status + " " + r1.Error + " / " + r1.PlatformSkippedCount + " " + r1.ManifestFileCount + " " + r1.DownloadedCount);
             Check(File.Exists(fx.Local("Client.exe")) && !File.Exists(fx.Local("Client64.exe")), "32비트 OS: Client.exe 만 있고 Client64.exe 는 없음", "다름");
             Check(!Join(fx.Server.Requests).Contains(PatchFixture.Sha(exe64)), "32비트 OS: Client64.exe 의 blob 을 요청하지 않음", Join(fx.Server.Requests));
 
             // 32비트 OS 에서 검사만 해도 건너뜀으로 셈하지, 손상으로 보고하지 않는다.
-            var r2 = fx.Make(true, false); r2.Is64Os = false;
-            var o2 = r2.Run();
-            Check(o2.Status == UpdateStatus.Success && o2.DownloadedCount == 0 && o2.UnchangedCount == 2 && o2.DeletedCount == 0,
-                  "32비트 OS 검사 모드: 받을 것 0 / 그대로 2 / 지움 0", o2.Status + " " + o2.Error + " / " + o2.DownloadedCount + " " + o2.UnchangedCount + " " + o2.DeletedCount);
+            var m2 = fx.Make(true, false); m2.Is64Os = false;
+            var r2 = m2.Run();
+            Check(r2.Status == UpdateStatus.Success && r2.DownloadedCount == 0 && r2.UnchangedCount == 2 && r2.DeletedCount == 0,
+                  "32비트 OS 검사 모드: 받을 것 0 / 그대로 2 / 지움 0", r2.Status + " " + r2.Error + " / " + r2.DownloadedCount + " " + r2.UnchangedCount + " " + r2.DeletedCount);
 
             // Client64.exe is now downloaded (1), while Client.exe and data.bin are already in
             // place (2 unchanged).
-            var r3 = fx.Make(false, false); r3.Is64Os = true;
-            var o3 = r3.Run();
-            Check(o3.Status == UpdateStatus.Success && o3.PlatformSkippedCount == 0 && o3.ManifestFileCount == 3 && o3.DownloadedCount == 1 && o3.UnchangedCount == 2
+            var m3 = fx.Make(false, false); m3.Is64Os = true;
+            var r3 = m3.Run();
+            Check(r3.Status == UpdateStatus.Success && r3.PlatformSkippedCount == 0 && r3.ManifestFileCount == 3 && r3.DownloadedCount == 1 && r3.UnchangedCount == 2
                   && FileEquals(fx.Local("Client64.exe"), exe64) && FileEquals(fx.Local("Client.exe"), exe32),
-                  "64비트 OS: Client64.exe 를 받음 (Client.exe 는 그대로 유지)", o3.Status + " " + o3.Error + " / " + o3.DownloadedCount + " " + o3.UnchangedCount);
+                  "64비트 OS: Client64.exe 를 받음 (Client.exe 는 그대로 유지)", r3.Status + " " + r3.Error + " / " + r3.DownloadedCount + " " + r3.UnchangedCount);
             Check(PatchState.Load(fx.StatePath).TryGet("Client64.exe") != null, "64비트 OS: 상태 파일에 Client64.exe 기록", "없음");
 
             // 64비트 OS 에서 받은 파일을 32비트 OS 에서 다시 실행해도 지우지 않는다 (상태를 이월).
-            var r4 = fx.Make(false, false); r4.Is64Os = false;
-            var o4 = r4.Run();
-            Check(o4.Status == UpdateStatus.Success && o4.DeletedCount == 0
+            var m4 = fx.Make(false, false); m4.Is64Os = false;
+            var r4 = m4.Run();
+            Check(r4.Status == UpdateStatus.Success && r4.DeletedCount == 0
                   && File.Exists(fx.Local("Client64.exe")) && PatchState.Load(fx.StatePath).TryGet("Client64.exe") != null,
-                  "64->32비트 OS: Client64.exe 를 지우지 않고 상태 항목도 유지", o4.Status + " " + o4.Error + " / 지움 " + o4.DeletedCount);
+                  "64->32비트 OS: Client64.exe 를 지우지 않고 상태 항목도 유지", r4.Status + " " + r4.Error + " / 지움 " + r4.DeletedCount);
 
             // 매니페스트에서 정말로 빠지면, 이월된 상태로 지워지기도 한다.
             var pub2 = new Manifest { Version = 2002, Created = "2026-10-20T00:00:00Z" };
             pub2.Files.Add(new ManifestFile { Path = "Client.exe", Size = exe32.Length, Sha256 = PatchFixture.Sha(exe32), CSize = PatchFixture.Gzip(exe32).Length });
             pub2.Files.Add(new ManifestFile { Path = "data.bin", Size = data.Length, Sha256 = PatchFixture.Sha(data), CSize = PatchFixture.Gzip(data).Length });
             fx.PublishManifest(pub2);
-            var r5 = fx.Make(false, false); r5.Is64Os = false;
-            var o5 = r5.Run();
-            Check(o5.Status == UpdateStatus.Success && o5.DeletedCount == 1 && !File.Exists(fx.Local("Client64.exe")),
-                  "매니페스트에서 빠진 x64 파일은 지워짐 (상태에 이월돼 있었으므로)", o5.Status + " " + o5.Error + " / 지움 " + o5.DeletedCount);
+            var m5 = fx.Make(false, false); m5.Is64Os = false;
+            var r5 = m5.Run();
+            Check(r5.Status == UpdateStatus.Success && r5.DeletedCount == 1 && !File.Exists(fx.Local("Client64.exe")),
+                  "매니페스트에서 빠진 x64 파일은 지워짐 (상태에 이월돼 있었으므로)", r5.Status + " " + r5.Error + " / 지움 " + r5.DeletedCount);
         }
 
         private static void PatchUnsafePaths()

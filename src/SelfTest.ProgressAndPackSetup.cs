@@ -36,7 +36,7 @@ namespace LauncherNet
                     foreach (var kv in fx.Server.Files) srv.Files[kv.Key] = kv.Value;
                     // The second run needs a new manager with identical settings. The short retry
                     // delays keep any retries quick.
-                    Func<Patch.UpdateManager> MakeMgr = () =>
+                    Func<Patch.UpdateManager> makeMgr = () =>
                     {
                         var m = new Patch.UpdateManager();
                         m.RootPath = fx.Folder.Root;
@@ -47,7 +47,7 @@ namespace LauncherNet
                     };
                     var log = new List<Patch.UpdateProgress>();
                     long lastDone = -1, lastTotal = -1;
-                    var mgr = MakeMgr();
+                    var mgr = makeMgr();
                     // The list is locked on every add and read so concurrent callbacks cannot
                     // corrupt it.
                     mgr.Progress = p => { lock (log) { log.Add(p); } };
@@ -114,7 +114,7 @@ namespace LauncherNet
                     var log2 = new List<Patch.UpdateProgress>();
                     // Same root and unchanged manifest, so the server should answer 304 and the
                     // cached copy is used.
-                    var mgr2 = MakeMgr();
+                    var mgr2 = makeMgr();
                     mgr2.Progress = p => { lock (log2) { log2.Add(p); } };
                     var r2 = mgr2.Run();
                     Check(r2.Status == Patch.UpdateStatus.Success && r2.ManifestFromCache
@@ -139,7 +139,7 @@ namespace LauncherNet
             var files = new Dictionary<string, byte[]> { { "Client.exe", Bytes(60, 3000) }, { "Login.new", oldLogin }, { "lc2.new", oldLc2 }, { "Resource/a.bin", resA } };
             // Blob keys are derived from the content hash, so this shows whether that exact
             // content was requested.
-            Func<byte[], bool> ServerSawBlob = content => fx.Server.Requests.Contains(PatchFixture.BlobKey(PatchFixture.Sha(content)));
+            Func<byte[], bool> serverSawBlob = content => fx.Server.Requests.Contains(PatchFixture.BlobKey(PatchFixture.Sha(content)));
 
             fx.Publish(1, files);
             var r1 = fx.Make(false, false).Run();
@@ -155,7 +155,7 @@ namespace LauncherNet
             // The deleted one-shot files are still counted as unchanged, so all 4 are unchanged
             // and none are downloaded.
             Check(r2.Status == Patch.UpdateStatus.Success && r2.DownloadedCount == 0 && r2.UnchangedCount == 4
-                && !r2.LoginUpdated && !ServerSawBlob(oldLogin) && !ServerSawBlob(oldLc2) && !File.Exists(fx.Local("Login.new")) && !File.Exists(fx.Local("lc2.new")),
+                && !r2.LoginUpdated && !serverSawBlob(oldLogin) && !serverSawBlob(oldLc2) && !File.Exists(fx.Local("Login.new")) && !File.Exists(fx.Local("lc2.new")),
                 "(a) 지운 뒤 update: Login.new / lc2.new 를 받지 않고 LoginUpdated 아님",
                 string.Format("{0} {1}/{2} {3} {4}", r2.Status, r2.DownloadedCount, r2.UnchangedCount, r2.LoginUpdated, Join(fx.Server.Requests)));
             // 없는 파일도 상태에서 빠지지 않는다
@@ -167,14 +167,14 @@ namespace LauncherNet
             fx.Server.ClearStats();
             // (a') 검사 모드도 없는 일회용 파일을 받지 않는다
             var rv = fx.Make(true, false).Run();
-            Check(rv.Status == Patch.UpdateStatus.Success && rv.DownloadedCount == 0 && !rv.LoginUpdated && !ServerSawBlob(oldLogin) && !ServerSawBlob(oldLc2),
+            Check(rv.Status == Patch.UpdateStatus.Success && rv.DownloadedCount == 0 && !rv.LoginUpdated && !serverSawBlob(oldLogin) && !serverSawBlob(oldLc2),
                 "검사 모드: 없는 Login.new / lc2.new 를 복구하지 않음", string.Format("{0} {1} {2}", rv.Status, rv.DownloadedCount, rv.LoginUpdated));
 
             // (d) 일반 파일은 없으면 평소처럼 받는다 — 일회용 이름만 제외 대상
             File.Delete(fx.Local("Resource/a.bin"));
             fx.Server.ClearStats();
             var r4 = fx.Make(false, false).Run();
-            Check(r4.Status == Patch.UpdateStatus.Success && r4.DownloadedCount == 1 && ServerSawBlob(resA) && !ServerSawBlob(oldLogin)
+            Check(r4.Status == Patch.UpdateStatus.Success && r4.DownloadedCount == 1 && serverSawBlob(resA) && !serverSawBlob(oldLogin)
                 && !r4.LoginUpdated && FileEquals(fx.Local("Resource/a.bin"), resA),
                 "(d) 일반 파일은 없으면 받음 (Login.new 는 여전히 건너뜀)",
                 string.Format("{0} {1} {2}", r4.Status, r4.DownloadedCount, Join(fx.Server.Requests)));
@@ -184,15 +184,15 @@ namespace LauncherNet
             fx.Server.ClearStats();
             var r5 = fx.Make(false, false).Run();
             // Exactly one download: lc2.new is missing but unchanged, so it is not fetched.
-            Check(r5.Status == Patch.UpdateStatus.Success && r5.DownloadedCount == 1 && r5.LoginUpdated && ServerSawBlob(files["Login.new"])
-                && !ServerSawBlob(oldLc2) && FileEquals(fx.Local("Login.new"), files["Login.new"]),
+            Check(r5.Status == Patch.UpdateStatus.Success && r5.DownloadedCount == 1 && r5.LoginUpdated && serverSawBlob(files["Login.new"])
+                && !serverSawBlob(oldLc2) && FileEquals(fx.Local("Login.new"), files["Login.new"]),
                 "(b) 새 해시의 Login.new: 다시 받고 LoginUpdated", string.Format("{0} {1} {2}", r5.Status, r5.DownloadedCount, r5.LoginUpdated));
 
             // (b') 받은 새 Login.new 도 지워진 뒤에는 다시 받지 않는다
             File.Delete(fx.Local("Login.new"));
             fx.Server.ClearStats();
             var r6 = fx.Make(false, false).Run();
-            Check(r6.Status == Patch.UpdateStatus.Success && r6.DownloadedCount == 0 && !r6.LoginUpdated && !ServerSawBlob(files["Login.new"]),
+            Check(r6.Status == Patch.UpdateStatus.Success && r6.DownloadedCount == 0 && !r6.LoginUpdated && !serverSawBlob(files["Login.new"]),
                 "(b) 새 Login.new 도 지워진 뒤에는 다시 받지 않음", string.Format("{0} {1} {2}", r6.Status, r6.DownloadedCount, r6.LoginUpdated));
 
             // Version 3 changes only lc2.new. Login.new stays deleted with an unchanged hash.
@@ -200,13 +200,13 @@ namespace LauncherNet
             fx.Server.ClearStats();
             var r7 = fx.Make(false, false).Run();
             // LoginUpdated stays false because only a new Login.new sets it.
-            Check(r7.Status == Patch.UpdateStatus.Success && r7.DownloadedCount == 1 && ServerSawBlob(files["lc2.new"]) && !r7.LoginUpdated
+            Check(r7.Status == Patch.UpdateStatus.Success && r7.DownloadedCount == 1 && serverSawBlob(files["lc2.new"]) && !r7.LoginUpdated
                 && FileEquals(fx.Local("lc2.new"), files["lc2.new"]), "(c) 새 해시의 lc2.new 도 다시 받음", string.Format("{0} {1} {2}", r7.Status, r7.DownloadedCount, r7.LoginUpdated));
             // (c') 받은 새 lc2.new 는 지워진 뒤에는 다시 받지 않는다
             File.Delete(fx.Local("lc2.new"));
             fx.Server.ClearStats();
             var r8 = fx.Make(false, false).Run();
-            Check(r8.Status == Patch.UpdateStatus.Success && r8.DownloadedCount == 0 && !ServerSawBlob(files["lc2.new"]),
+            Check(r8.Status == Patch.UpdateStatus.Success && r8.DownloadedCount == 0 && !serverSawBlob(files["lc2.new"]),
                 "(c) lc2.new 가 지워진 뒤에는 받지 않음", string.Format("{0} {1}", r8.Status, r8.DownloadedCount));
         }
 
@@ -229,8 +229,8 @@ namespace LauncherNet
         /// <summary>
         /// The index is one-based and three digits, e.g. pack_0123abcd_001.zip.
         /// </summary>
-        private static string PartName(int i1) { return "pack_" + PackId + "_" + i1.ToString("D3") + ".zip"; }
-        private static string PartKey(int i1) { return "downloads/" + PartName(i1); }
+        private static string PartName(int index) { return "pack_" + PackId + "_" + index.ToString("D3") + ".zip"; }
+        private static string PartKey(int index) { return "downloads/" + PartName(index); }
 
         // 입력 파일들을 fastest 압축 zip 으로 묶어 partSize 크기 조각으로 잘라 PatchServer 로 내보낸다
         // zipContent 가 있으면 loose blob(입력 files)와 zip 안 내용을 따로 만든다

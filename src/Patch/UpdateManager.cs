@@ -189,9 +189,9 @@ namespace LauncherNet.Patch
                         partial.Files.AddRange(newState.Files);
                         // These are the paths still due for deletion. Their old entries are kept
                         // so the next run knows to remove them.
-                        var dones = new HashSet<string>(result.Deletes, StringComparer.OrdinalIgnoreCase);
+                        var pendingDeletes = new HashSet<string>(result.Deletes, StringComparer.OrdinalIgnoreCase);
                         foreach (var prev in previous.Files)
-                            if (dones.Contains(prev.Path)) partial.Files.Add(prev); // 지울 파일은 아직 지우지 않았으니 그대로 적어 둔다
+                            if (pendingDeletes.Contains(prev.Path)) partial.Files.Add(prev); // 지울 파일은 아직 지우지 않았으니 그대로 적어 둔다
                         partial.Save(statePath);
                     }
                 }
@@ -527,9 +527,9 @@ namespace LauncherNet.Patch
                 // 일회성 파일은 받은 뒤 다른 이름으로 옮겨져 없을 수 있다 — 이전 상태의 해시가 같으면 최신으로 본다.
                 if (!File.Exists(target) && IsOneShotFile(m.Path))
                 {
-                    var prev0 = previous.TryGet(m.Path);
-                    if (prev0 != null && string.Equals(prev0.Sha256, m.Sha256, StringComparison.OrdinalIgnoreCase))
-                        return new StateFile { Path = prev0.Path, Size = prev0.Size, MtimeUtcTicks = prev0.MtimeUtcTicks, Sha256 = prev0.Sha256 };
+                    var prev = previous.TryGet(m.Path);
+                    if (prev != null && string.Equals(prev.Sha256, m.Sha256, StringComparison.OrdinalIgnoreCase))
+                        return new StateFile { Path = prev.Path, Size = prev.Size, MtimeUtcTicks = prev.MtimeUtcTicks, Sha256 = prev.Sha256 };
                 }
 
                 var fi = new FileInfo(target);
@@ -1265,10 +1265,9 @@ namespace LauncherNet.Patch
                         NetLog.Write(string.Format("묶음 항목 크기가 다름, 낱개로 받음: {0} (묶음 {1} / 목록 {2})", item.File.Path, entry.Length, item.File.Size));
                         continue;
                     }
-                    // This extracts straight into the final target path, not a temp file, even
-                    // though ExtractVerified names its parameter temp. On a mismatch the target is
-                    // deleted and the file is not added to _directPaths, so DownloadAll fetches it
-                    // again as a loose file.
+                    // This extracts straight into the final target path, not a temp file. On a
+                    // mismatch the target is deleted and the file is not added to _directPaths, so
+                    // DownloadAll fetches it again as a loose file.
                     if (!ExtractVerified(entry, item, item.Target))
                     {
                         NetLog.Write("묶음에서 푼 내용이 목록과 다름, 낱개로 받음: " + item.File.Path);
@@ -1300,12 +1299,12 @@ namespace LauncherNet.Patch
         }
 
         /// <summary>묶음 항목을 풀면서 크기·해시를 확인한다. 맞지 않으면 쓴 파일을 지우고 false.</summary>
-        private bool ExtractVerified(ZipArchiveEntry entry, ToFetch item, string temp)
+        private bool ExtractVerified(ZipArchiveEntry entry, ToFetch item, string target)
         {
             // Creates the folder and clears attributes first so writing over an installed
             // read-only file works.
-            ClearBlockingAttributes(temp);
-            Directory.CreateDirectory(Path.GetDirectoryName(temp));
+            ClearBlockingAttributes(target);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
             bool ok = false;
             try
             {
@@ -1314,7 +1313,7 @@ namespace LauncherNet.Patch
                 using (var hasher = SHA256.Create())
                 {
                     using (var input = entry.Open())
-                    using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 81920))
+                    using (var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None, 81920))
                     {
                         var buffer = new byte[81920];
                         int read;
@@ -1348,7 +1347,7 @@ namespace LauncherNet.Patch
                 // This runs on every exit that did not verify, including exceptions that are not
                 // InvalidDataException and still propagate. A half-written target never stays
                 // behind.
-                if (!ok) TryDelete(temp);
+                if (!ok) TryDelete(target);
             }
         }
 

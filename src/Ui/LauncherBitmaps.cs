@@ -8,7 +8,7 @@ namespace LauncherNet.Ui
     public static class LauncherBitmaps
     {
         public const string ResourcePrefix = "LauncherNet.Res.";
-        public const string Icon = "mainfram.ico";
+        public const string IconFileName = "mainfram.ico";
 
         /// <summary>이 파일을 묶어 두었는가.</summary>
         public static bool Exists(string fileName)
@@ -26,9 +26,9 @@ namespace LauncherNet.Ui
         /// <summary>창에 쓰는 아이콘.</summary>
         public static Icon LoadIcon()
         {
-            using (Stream s = Open(Icon))
+            using (Stream s = Open(IconFileName))
             {
-                if (s == null) throw new FileNotFoundException("런처 리소스에 아이콘이 없습니다: " + Icon);
+                if (s == null) throw new FileNotFoundException("런처 리소스에 아이콘이 없습니다: " + IconFileName);
                 return new Icon(s);
             }
         }
