@@ -309,7 +309,7 @@ namespace LauncherNet
                     // gapMs plus 8000 ms.
                     if (waitingSince < 0) waitingSince = now;
                     if (now - waitingSince < 8000) return;
-                    form.Log("test: not ready after " + 8000 + " ms, going on anyway");
+                    form.Log("test: not ready after 8000 ms, going on anyway");
                 }
                 waitingSince = -1;
                 busy = true;
@@ -786,7 +786,7 @@ namespace LauncherNet
             // encoding is ignored.
             if (AttachConsole(ATTACH_PARENT_PROCESS))
             {
-                try { Console.OutputEncoding = System.Text.Encoding.UTF8; }
+                try { Console.OutputEncoding = Encoding.UTF8; }
                 catch { }
             }
         }

@@ -492,8 +492,8 @@ namespace LauncherNet
             Check(r.Status == UpdateStatus.Failed && r.Error.Contains("패치 목록과 다릅니다") && r.Error.Contains("Resource/new.bin"),
                 "해시 불일치: Failed, 메시지에 파일 이름", r.Status + " / " + r.Error);
             // Each failing blob is requested 6 times before the run gives up.
-            Check(fx.Server.CountRequests(blobName) == 6,
-                "해시 불일치: 파일당 " + 6 + "번 시도", fx.Server.CountRequests(blobName).ToString());
+            Check(fx.Server.CountRequests(blobName) == UpdateManager.MaxAttempts,
+                "해시 불일치: 파일당 " + UpdateManager.MaxAttempts + "번 시도", fx.Server.CountRequests(blobName).ToString());
 
             // 실패하면 다른 파일을 받았어도 게임 폴더의 기존 파일을 교체하지 않습니다.
             Check(SameSnap(before, Snap(fx.Folder.Root)), "해시 불일치: 게임 폴더의 기존 파일이 하나도 안 바뀜 (다른 파일은 받았어도 교체 안 함)", "바뀜");

@@ -78,9 +78,9 @@ namespace LauncherNet {
                     long offset = 0;
                     // With IgnoreRange the server ignores the partial file and rewrites it from
                     // byte 0.
-                    if (resume && !IgnoreRange && System.IO.File.Exists(dest))
+                    if (resume && !IgnoreRange && File.Exists(dest))
                     {
-                        offset = new System.IO.FileInfo(dest).Length;
+                        offset = new FileInfo(dest).Length;
                         // A partial file as long as the data or longer cannot be resumed, so the
                         // download restarts. FileMode.Create then truncates it.
                         if (offset >= data.Length) offset = 0;
@@ -104,9 +104,9 @@ namespace LauncherNet {
                     }
 
                     // Append is used only when resuming. Otherwise Create drops any stale content.
-                    var mode = offset > 0 ? System.IO.FileMode.Append : System.IO.FileMode.Create;
-                    using (var fs = new System.IO.FileStream(dest, mode,
-                        System.IO.FileAccess.Write, System.IO.FileShare.None))
+                    var mode = offset > 0 ? FileMode.Append : FileMode.Create;
+                    using (var fs = new FileStream(dest, mode,
+                        FileAccess.Write, FileShare.None))
                     {
                         // Example: with 1000 bytes of data and 400 already on disk, offset is 400,
                         // remaining is 600, and progress first reports 400/1000.
@@ -115,7 +115,7 @@ namespace LauncherNet {
                         if (mustCut)
                         {
                             // 일부만 쓰고 끊어, 부분 파일 처리를 검사한다.
-                            int part = (int)Math.Min((long)cut, remaining);
+                            int part = (int)Math.Min(cut, remaining);
                             fs.Write(data, (int)offset, part);
                             // Flushing before the throw keeps the partial bytes in dest for the
                             // resume check.
@@ -157,7 +157,7 @@ namespace LauncherNet {
             /// </summary>
             public static string BlobKey(string sha)
             {
-                return PatchCore.PathRules.BlobRelativePath(sha);
+                return PathRules.BlobRelativePath(sha);
             }
             public static byte[] Gzip(byte[] data)
             {
@@ -165,23 +165,23 @@ namespace LauncherNet {
                 {
                     // leaveOpen keeps ms usable. Disposing the GZipStream writes the gzip trailer,
                     // so ToArray comes after the inner using.
-                    using (var z = new System.IO.Compression.GZipStream(ms,
-                        System.IO.Compression.CompressionLevel.Optimal, true))
+                    using (var z = new GZipStream(ms,
+                        CompressionLevel.Optimal, true))
                         z.Write(data, 0, data.Length);
                     return ms.ToArray();
                 }
             }
             public static string Sha(byte[] data)
             {
-                return PatchCore.HashUtil.Sha256Hex(new MemoryStream(data));
+                return HashUtil.Sha256Hex(new MemoryStream(data));
             }
 
             // name -> bytes 로 매니페스트를 서명해 "서버에 올린다."
-            public PatchCore.Manifest Publish(long version, IDictionary<string, byte[]> files)
+            public Manifest Publish(long version, IDictionary<string, byte[]> files)
             {
                 // Blobs are gzip-compressed and keyed by the hash of the raw bytes. Size is the
                 // raw length and CSize is the compressed length.
-                var m = new PatchCore.Manifest { Version = version, Created = "2026-10-18T00:00:00Z" };
+                var m = new Manifest { Version = version, Created = "2026-10-18T00:00:00Z" };
                 foreach (KeyValuePair<string, byte[]> kv in files)
                 {
                     byte[] gz = Gzip(kv.Value);
@@ -196,11 +196,11 @@ namespace LauncherNet {
             /// The signature covers these exact bytes. After editing a manifest, call this again so
             /// manifest.sig matches.
             /// </summary>
-            public void PublishManifest(PatchCore.Manifest m)
+            public void PublishManifest(Manifest m)
             {
-                byte[] bytes = PatchCore.ManifestJson.Serialize(m);
+                byte[] bytes = ManifestJson.Serialize(m);
                 Server.Files["manifest.json"] = bytes;
-                Server.Files["manifest.sig"] = System.Text.Encoding.UTF8.GetBytes(ManifestSigner.Sign(bytes, PrivateKey));
+                Server.Files["manifest.sig"] = Encoding.UTF8.GetBytes(ManifestSigner.Sign(bytes, PrivateKey));
             }
 
             public UpdateManager Make(bool check = false, bool dry = false)
@@ -241,9 +241,9 @@ namespace LauncherNet {
             {
                 // Port 0 lets the OS choose a free loopback port. The probe is released so
                 // HttpListener can bind it.
-                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                var probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();
-                int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
                 probe.Stop();
                 Prefix = "http://127.0.0.1:" + port + "/p/";
                 try { Listener.Prefixes.Add(Prefix); Listener.Start(); }

@@ -136,8 +136,8 @@ namespace LauncherNet
                 "조각 하나가 깨져도 업데이트는 성공 (낱개로 대체)", r.Status + " " + r.Error);
             // The broken part is tried 6 times in total before the pack stage is given up and
             // every file falls back to blobs.
-            Check(fx.Server.CountRequests(PartKey(2)) == 6,
-                "깨진 조각은 " + 6 + "번 시도", fx.Server.CountRequests(PartKey(2)).ToString());
+            Check(fx.Server.CountRequests(PartKey(2)) == UpdateManager.MaxAttempts,
+                "깨진 조각은 " + UpdateManager.MaxAttempts + "번 시도", fx.Server.CountRequests(PartKey(2)).ToString());
             Check(!r.UsedPack && r.PackSkipReason.Contains("묶음 단계 실패") && r.PackFilesExtracted == 0 && r.BlobFilesDownloaded == 6,
                 "결과: UsedPack=false, 이유 기록, 낱개 6개",
                 "used=" + r.UsedPack + " " + r.PackSkipReason + " blobs=" + r.BlobFilesDownloaded);
@@ -353,7 +353,7 @@ namespace LauncherNet
             // The blob path comes from the manifest content (files), not from the packed content
             // (pfiles).
             string missingRel = PathRules.BlobRelativePath(PatchFixture.Sha(files["Client.exe"]));
-            fx2.Server.FailTimes[missingRel] = 6; // 낱개 받기가 결국 실패하게
+            fx2.Server.FailTimes[missingRel] = UpdateManager.MaxAttempts; // 낱개 받기가 결국 실패하게
 
             UpdateResult r = fx2.Make(false, false).Run();
             int partCount = m.Packs.Parts.Count;
@@ -384,7 +384,7 @@ namespace LauncherNet
             // 남은 조각을 재시작 사이에 변조하면 그 조각만 다시 받는다
             var fx3 = new PatchFixture("packkeep2");
             Manifest m3 = PublishPacked(fx3, 1111, files, 60000, pfiles);
-            fx3.Server.FailTimes[missingRel] = 6;
+            fx3.Server.FailTimes[missingRel] = UpdateManager.MaxAttempts;
             fx3.Make(false, false).Run();
             string first = Path.Combine(PackDirOf(fx3), PartName(1));
             byte[] b = File.ReadAllBytes(first);

@@ -30,12 +30,12 @@ namespace LauncherNet
             fx2.Publish(1111, files);
             // Six failures exhaust every attempt: one first try plus one retry per entry in
             // RetryDelaysMs (five), so exactly 6 requests are expected and none succeeds.
-            fx2.Server.FailTimes[blobA] = 6;
+            fx2.Server.FailTimes[blobA] = UpdateManager.MaxAttempts;
             // The snapshot is taken before the run so the check can show that a failed run changed
             // nothing.
             Dictionary<string, string> s2 = Snap(fx2.Folder.Root);
             var r2 = fx2.Make(false, false).Run();
-            Check(r2.Status == UpdateStatus.Failed && fx2.Server.CountRequests(blobA) == 6
+            Check(r2.Status == UpdateStatus.Failed && fx2.Server.CountRequests(blobA) == UpdateManager.MaxAttempts
                   && SameSnap(s2, Snap(fx2.Folder.Root)) && fx2.Folder.ReadVersion() == 0 && !File.Exists(fx2.StatePath),
                   "끊김 6번: Failed (6번 시도), 폴더 / 상태 / 버전 그대로", r2.Status + " " + r2.Error + " / 요청 " + fx2.Server.CountRequests(blobA));
 
@@ -52,7 +52,7 @@ namespace LauncherNet
                 { "a.bin", Bytes(61, 3000) }, { "b.bin", Bytes(62, 4000) }, { "c.bin", Bytes(63, 5000) }, { "d.bin", Bytes(64, 6000) } };
             fxReuse.Publish(1111, reuseFiles);
             string blobD = PathRules.BlobRelativePath(PatchFixture.Sha(reuseFiles["d.bin"]));
-            fxReuse.Server.FailTimes[blobD] = 6;
+            fxReuse.Server.FailTimes[blobD] = UpdateManager.MaxAttempts;
             var r3 = fxReuse.Make(false, false).Run();
             // Counts only finished .patchtmp files in the game root, where all four files live.
             // The EndsWith filter keeps resume fragments out of the count however the wildcard
@@ -182,7 +182,7 @@ namespace LauncherNet
             PatchFixture fx4 = new PatchFixture("resume4");
             fx4.Publish(1111, files);
             fx4.Server.CutAfterBytes[blobKey] = 50000;
-            fx4.Server.CutTimes[blobKey] = 6;   // 받는 시도 6번이 전부 끊겨 실패한다
+            fx4.Server.CutTimes[blobKey] = UpdateManager.MaxAttempts;   // 받는 시도가 전부 끊겨 실패한다
             var r4 = fx4.Make(false, false).Run();
             string partPath = fx4.Local("Data/big.bin") + ".patchtmp.part";
             Check(r4.Status == UpdateStatus.Failed && File.Exists(partPath)

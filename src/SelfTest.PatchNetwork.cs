@@ -236,21 +236,21 @@ namespace LauncherNet
 
                 // Each run gets a new UpdateManager, so nothing carries over except the files in
                 // the game folder. Retry delays of 5 ms keep failing cases fast.
-                System.Func<UpdateManager> mk = delegate ()
+                Func<UpdateManager> mk = delegate ()
                 {
                     UpdateManager u = new UpdateManager();
                     u.RootPath = fx.Folder.Root; u.ServerPath = srv.Prefix;
                     u.PublicKeyBase64 = fx.PublicKey; u.RetryDelaysMs = new int[] { 5, 5 };
                     return u;
                 };
-                System.Func<string> cacheM = delegate () { return fx.Folder.Combine("patch_manifest.json"); };
-                System.Func<string> cacheS = delegate () { return fx.Folder.Combine("patch_manifest.sig"); };
-                System.Func<string> cacheE = delegate () { return fx.Folder.Combine("patch_manifest.etag"); };
-                System.Func<bool> cacheOk = delegate ()
+                Func<string> cacheM = delegate () { return fx.Folder.Combine("patch_manifest.json"); };
+                Func<string> cacheS = delegate () { return fx.Folder.Combine("patch_manifest.sig"); };
+                Func<string> cacheE = delegate () { return fx.Folder.Combine("patch_manifest.etag"); };
+                Func<bool> cacheOk = delegate ()
                 {
                     return File.Exists(cacheM()) && File.Exists(cacheS()) && File.Exists(cacheE());
                 };
-                System.Action publish = delegate ()
+                Action publish = delegate ()
                 {
                     foreach (var kv in fx.Server.Files) srv.Files[kv.Key] = kv.Value;
                 };
@@ -392,7 +392,7 @@ namespace LauncherNet
                 fx2.Publish(10, bad1);
                 foreach (var kv in new Dictionary<string, byte[]>(fx2.Server.Files)) srv.Files[kv.Key] = kv.Value;
 
-                System.Func<UpdateManager> mk2 = delegate ()
+                Func<UpdateManager> mk2 = delegate ()
                 {
                     UpdateManager u = new UpdateManager();
                     u.RootPath = fx2.Folder.Root; u.ServerPath = srv.Prefix;
@@ -480,11 +480,11 @@ namespace LauncherNet
             Section("패치 V3: 설정 프로그램(ClientSetup)은 파일을 실제로 받거나 지웠을 때만 거친다");
             // The arguments are read as (downloaded, deleted). Any nonzero count must trigger the
             // setup check.
-            Check(!LauncherNet.Ui.LauncherRules.ShouldCheckSetupAfterPatch(0, 0),
+            Check(!Ui.LauncherRules.ShouldCheckSetupAfterPatch(0, 0),
                 "바뀐 것이 없으면(받음 0, 지움 0) 설정 창을 띄우지 않음 (매 실행마다 뜨던 문제)", "띄움");
-            Check(LauncherNet.Ui.LauncherRules.ShouldCheckSetupAfterPatch(1, 0)
-                  && LauncherNet.Ui.LauncherRules.ShouldCheckSetupAfterPatch(0, 3)
-                  && LauncherNet.Ui.LauncherRules.ShouldCheckSetupAfterPatch(30056, 2),
+            Check(Ui.LauncherRules.ShouldCheckSetupAfterPatch(1, 0)
+                  && Ui.LauncherRules.ShouldCheckSetupAfterPatch(0, 3)
+                  && Ui.LauncherRules.ShouldCheckSetupAfterPatch(30056, 2),
                 "파일을 받았거나 지웠으면 설정 프로그램을 한 번 거침", "안 거침");
         }
 
@@ -545,7 +545,7 @@ namespace LauncherNet
                 for (int i = 0; i < 1800; i++) NetLog.Write("채움 " + i + " " + pad);
                 long size = new FileInfo(NetLog.Path).Length;
                 string body = File.ReadAllText(NetLog.Path);
-                Check(size <= 256 * 1024 + 1024 && body.Contains("채움 1799") && !body.Contains("첫 줄"),
+                Check(size <= NetLog.MaxBytes + 1024 && body.Contains("채움 1799") && !body.Contains("첫 줄"),
                     "256KB 를 넘으면 지우고 새로 시작 (최근 줄은 남음)", size + " bytes");
 
                 // 경로를 쓸 수 없어도 예외를 던지지 않는다(로그는 보조 기능이다).

@@ -22,7 +22,7 @@ namespace LauncherNet
         {
             Section("창의 판단 함수");
 
-            string hidden = LauncherNet.Ui.LauncherRules.HideServerAddresses(
+            string hidden = LauncherRules.HideServerAddresses(
                 "대상 컴퓨터에서 연결을 거부했으므로 연결하지 못했습니다. (192.168.219.26:14001) "
                 + "http://10.0.0.5:9878/patch/manifest.json 8.8.8.8");
             Check(!hidden.Contains("192.168") && !hidden.Contains("10.0.0.5") && !hidden.Contains("8.8.8.8")
@@ -31,26 +31,26 @@ namespace LauncherNet
                 "서버 IP(포트 포함)는 \"서버\" 로 가려지고 나머지 글은 그대로", hidden);
             // Version numbers and counts like 1234/30000 are not addresses and stay untouched.
             // Null gives "".
-            Check(LauncherNet.Ui.LauncherRules.HideServerAddresses("Client ver. : 1110 (v1.2.3)")
+            Check(LauncherRules.HideServerAddresses("Client ver. : 1110 (v1.2.3)")
                   == "Client ver. : 1110 (v1.2.3)"
-                  && LauncherNet.Ui.LauncherRules.HideServerAddresses(null) == ""
-                  && LauncherNet.Ui.LauncherRules.HideServerAddresses("(1234/30000) Resource\\a.glb")
+                  && LauncherRules.HideServerAddresses(null) == ""
+                  && LauncherRules.HideServerAddresses("(1234/30000) Resource\\a.glb")
                   == "(1234/30000) Resource\\a.glb",
                 "IP 가 아닌 숫자(버전, 개수)는 가리지 않음",
                 "다름");
 
             // The first two arguments are skipped, dropping "--folder x". The argument with a
             // space is quoted. No arguments give "".
-            Check(LauncherNet.Ui.LauncherRules.JoinExtraArgs(new[] { "--folder", "x", "-window", "a b" }, 2)
+            Check(LauncherRules.JoinExtraArgs(new[] { "--folder", "x", "-window", "a b" }, 2)
                   == "-window \"a b\""
-                  && LauncherNet.Ui.LauncherRules.JoinExtraArgs(new string[0], 0) == "",
+                  && LauncherRules.JoinExtraArgs(new string[0], 0) == "",
                 "클라이언트에 넘길 인자: 공백으로 잇고, 공백이 든 인자는 따옴표로 감쌈",
-                LauncherNet.Ui.LauncherRules.JoinExtraArgs(new[] { "--folder", "x", "-window", "a b" }, 2));
+                LauncherRules.JoinExtraArgs(new[] { "--folder", "x", "-window", "a b" }, 2));
 
             // Setup runs only when either count is non-zero.
-            Check(!LauncherNet.Ui.LauncherRules.ShouldCheckSetupAfterPatch(0, 0)
-                  && LauncherNet.Ui.LauncherRules.ShouldCheckSetupAfterPatch(1, 0)
-                  && LauncherNet.Ui.LauncherRules.ShouldCheckSetupAfterPatch(0, 2),
+            Check(!LauncherRules.ShouldCheckSetupAfterPatch(0, 0)
+                  && LauncherRules.ShouldCheckSetupAfterPatch(1, 0)
+                  && LauncherRules.ShouldCheckSetupAfterPatch(0, 2),
                 "패치로 파일을 받거나 지웠을 때만 설정 프로그램을 거침", "다름");
 
             Check(LauncherEnv.IsKnown("release") && LauncherEnv.IsKnown("release_dev"),

@@ -262,7 +262,6 @@ namespace LauncherNet
             // Arch=x86 인데 bin\x86\Client.exe 가 없으면 오류.
             File.WriteAllBytes(f.Combine("bin\\x64\\Client.exe"), new byte[] { 0x4D, 0x5A });
             WriteIni(f, iniBase + "Arch=x86\r\n");
-            File.ReadAllText(f.Combine("bin\\x86\\Client.exe"), Encoding.Default);
             File.Delete(f.Combine("bin\\x86\\Client.exe"));
             ap = ClientLauncher.Prepare(f, "");
             Check(ap.Check == LaunchCheck.ArchError &&
@@ -279,7 +278,6 @@ namespace LauncherNet
                   ap.Error.Contains("64비트 Windows"),
                 "32비트 OS 에서 Arch=x64 -> ArchError (64비트 Windows 필요)", ap.Check + " " + ap.Error);
             WriteIni(f, iniBase);                     // Arch 없음(auto)에서는 여전히 Client.exe
-            WriteIni(f, "[Client]\r\nInitValue=" + hex128 + "\r\nRenderOption=" + hex184 + "\r\n");
             Check(ClientLauncher.Prepare(f, "").ExeName == "bin\\x86\\Client.exe", "32비트 OS -> Client.exe", "다름");
             // Clears the pin so later sections don't inherit a 32-bit OS.
             ClientLauncher.Is64OsForTest = null;

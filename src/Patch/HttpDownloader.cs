@@ -43,7 +43,7 @@ namespace LauncherNet.Patch
             if (string.IsNullOrEmpty(host)) return false;
             if (string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase)) return true;
 
-            /// IPv6 리터럴 표기 보정: "[fe80::1]" → "fe80::1", %zone 제거.
+            // IPv6 리터럴 표기 보정: "[fe80::1]" → "fe80::1", %zone 제거.
             host = host.Trim('[', ']');
             // A zone suffix such as "fe80::1%3" would make IPAddress.TryParse fail here, so it is
             // cut off first.
@@ -61,11 +61,11 @@ namespace LauncherNet.Patch
             byte[] b = ip.GetAddressBytes();
             // After the mapping above, only a 4-byte address can reach this point.
             if (b.Length != 4) return false;
-            return b[0] == 127                                                     /// 루프백
-                || b[0] == 10                                                     /// 10.0.0.0/8
-                || (b[0] == 172 && b[1] >= 16 && b[1] <= 31)                      /// 172.16.0.0/12
-                || (b[0] == 192 && b[1] == 168)                                   /// 192.168.0.0/16
-                || (b[0] == 169 && b[1] == 254);                                  /// 169.254.0.0/16
+            return b[0] == 127                                                     // 루프백
+                || b[0] == 10                                                     // 10.0.0.0/8
+                || (b[0] == 172 && b[1] >= 16 && b[1] <= 31)                      // 172.16.0.0/12
+                || (b[0] == 192 && b[1] == 168)                                   // 192.168.0.0/16
+                || (b[0] == 169 && b[1] == 254);                                  // 169.254.0.0/16
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace LauncherNet.Patch
             }
             catch (Exception e)
             {
-                /// 프록시 설정 조회 실패: 시스템 기본값(회사 프록시 가능성이 있으니)으로 진행한다.
+                // 프록시 설정 조회 실패: 시스템 기본값(회사 프록시 가능성이 있으니)으로 진행한다.
                 return "시스템 프록시(확인 실패: " + e.Message + ")";
             }
         }
@@ -136,7 +136,7 @@ namespace LauncherNet.Patch
             request.AllowAutoRedirect = true;
             request.KeepAlive = true;
             request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-            /// 서버가 다시 gzip 을 덧씌우지 않게 Accept-Encoding 을 보내지 않는다.
+            // 서버가 다시 gzip 을 덧씌우지 않게 Accept-Encoding 을 보내지 않는다.
             request.AutomaticDecompression = DecompressionMethods.None;
             if (existing > 0)
             {
@@ -238,7 +238,7 @@ namespace LauncherNet.Patch
                     resp.Close();
                 }
                 NetLog.Write(string.Format("실패(blob): {0} 프록시={1} {2}ms {3} ({4})", url, proxyUsed, timer.ElapsedMilliseconds, msg, ex.Message));
-                /// 416 Requested Range Not Satisfiable: 부분 파일이 서버 파일보다 길다(다시 받아야 함).
+                // 416 Requested Range Not Satisfiable: 부분 파일이 서버 파일보다 길다(다시 받아야 함).
                 if (status == 416 && existing > 0)
                 {
                     // The partial file cannot be resumed, so it is removed before a full download.
@@ -256,7 +256,7 @@ namespace LauncherNet.Patch
             }
             finally
             {
-                /// 실패/취소: 이어받기가 아닌 경우 부분 파일을 지운다(다음 시도에 쓰지 않도록).
+                // 실패/취소: 이어받기가 아닌 경우 부분 파일을 지운다(다음 시도에 쓰지 않도록).
                 if (!complete && removeOnFail)
                 {
                     // An OperationCanceledException also passes through here, so a cancelled
@@ -297,7 +297,7 @@ namespace LauncherNet.Patch
             request.AllowAutoRedirect = true;
             request.KeepAlive = true;
             request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-            request.AutomaticDecompression = DecompressionMethods.None; /// manifest 는 gzip 수동 처리
+            request.AutomaticDecompression = DecompressionMethods.None; // manifest 는 gzip 수동 처리
             // The body is inflated by hand below. AutomaticDecompression stays off so that
             // bytesOnWire can report the compressed size.
             request.Headers[HttpRequestHeader.AcceptEncoding] = "gzip";
@@ -324,7 +324,7 @@ namespace LauncherNet.Patch
                     if (onHeaders != null) onHeaders();
                     // HttpWebRequest normally reports 304 as a WebException. Both paths return
                     // null with newEtag left empty.
-                    if (status == 304) return null; /// 304 Not Modified
+                    if (status == 304) return null; // 304 Not Modified
 
                     if (status < 200 || status > 299)
                     {
@@ -382,7 +382,7 @@ namespace LauncherNet.Patch
                     // This is set only after the length check, so a truncated body leaves it at 0.
                     bytesOnWire = body.Length;
                     if (!gzip) return body;
-                    /// manifest 는 서버가 미리 gzip 으로 만들어 둔다 → 여기서는 풀기만 한다.
+                    // manifest 는 서버가 미리 gzip 으로 만들어 둔다 → 여기서는 풀기만 한다.
                     try
                     {
                         using (GZipStream gz = new GZipStream(new MemoryStream(body), CompressionMode.Decompress))
@@ -405,14 +405,14 @@ namespace LauncherNet.Patch
                     }
                     catch (InvalidDataException ex)
                     {
-                        /// gzip 푸는 데 실패한 manifest 는 버린다(부분 manifest 로 진행하지 않음).
+                        // gzip 푸는 데 실패한 manifest 는 버린다(부분 manifest 로 진행하지 않음).
                         throw new HttpDownloadException(url, status, "manifest 의 gzip 을 풀 수 없습니다: " + url + " (" + ex.Message + ")", ex);
                     }
                 }
             }
             catch (WebException ex)
             {
-                /// 304 등 HTTP 오류 응답은 WebException 으로 오므로 HTTP 코드별로 정리한다.
+                // 304 등 HTTP 오류 응답은 WebException 으로 오므로 HTTP 코드별로 정리한다.
                 int status = 0;
                 string msg = ex.Status.ToString();
                 HttpWebResponse resp = ex.Response as HttpWebResponse;
@@ -504,7 +504,7 @@ namespace LauncherNet.Patch
                 {
                     string dir = System.IO.Path.GetDirectoryName(Path);
                     if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                    /// 크기는 쓰기 직전에 본다.
+                    // 크기는 쓰기 직전에 본다.
                     FileInfo info = new FileInfo(Path);
                     // Over the limit, the whole log is dropped and restarted rather than trimmed.
                     if (info.Exists && info.Length > MaxBytes) File.Delete(Path);
@@ -513,7 +513,7 @@ namespace LauncherNet.Patch
             }
             catch
             {
-                /// 로그 실패가 업데이트를 막지 않는다.
+                // 로그 실패가 업데이트를 막지 않는다.
             }
         }
     }

@@ -67,7 +67,7 @@ namespace LauncherNet.Patch
         }
         /// <summary>매니페스트 ETag 조건부 요청. 테스트에서는 다른 대리자로 바꿀 수 있다.</summary>
         public ManifestFetcher ManifestFetch;
-        public System.Action<long, long> ManifestProgress;
+        public Action<long, long> ManifestProgress;
         private byte[] DefaultFetchManifest(string url, string cachedEtag, out string newEtag, out long bytesOnWire)
         {
             return HttpDownloader.FetchManifest(url, cachedEtag, out newEtag, out bytesOnWire,
@@ -279,7 +279,7 @@ namespace LauncherNet.Patch
         /// <summary>
         /// 서버에서 manifest.json 과 서명을 받아 검증한 뒤 해석한다. 캐시가 있으면 ETag 조건부 요청을 쓴다.
         /// </summary>
-        public PatchCore.Manifest LoadManifest()
+        public Manifest LoadManifest()
         {
             if (string.IsNullOrEmpty(ServerPath))
                 throw new InvalidOperationException("패치 주소가 비어 있습니다.");
@@ -332,7 +332,7 @@ namespace LauncherNet.Patch
             if (!verified)
                 throw new InvalidDataException("패치 목록의 서명이 올바르지 않습니다.");
 
-            PatchCore.Manifest parsed;
+            Manifest parsed;
             try { parsed = ManifestJson.Parse(body); }
             catch (InvalidDataException ex) { throw new InvalidDataException("패치 목록을 읽을 수 없습니다: " + ex.Message, ex); }
             // 버전은 PatchState.Version(int)에 담는다 — 범위를 벗어나면 조용히 잘리므로 여기서 막는다.
@@ -421,7 +421,7 @@ namespace LauncherNet.Patch
                 TryDelete(CachePath(CachedEtagName));
                 AtomicWrite(CachePath(CachedManifestName), manifest);
                 AtomicWrite(CachePath(CachedSignatureName), sig);
-                AtomicWrite(CachePath(CachedEtagName), System.Text.Encoding.UTF8.GetBytes(etag)); // 셋 다 갖춰진 뒤에
+                AtomicWrite(CachePath(CachedEtagName), Encoding.UTF8.GetBytes(etag)); // 셋 다 갖춰진 뒤에
             }
             catch (Exception) { DeleteManifestCache(); } // 일부만 쓰인 채 남지 않게 지운다
         }
@@ -473,7 +473,7 @@ namespace LauncherNet.Patch
         /// Fills _plan with files to fetch and records unchanged files in the new state. A manifest
         /// path outside the game folder aborts the run.
         /// </summary>
-        private void CompareFiles(PatchCore.Manifest manifest, PatchState previous, UpdateResult result, PatchState newState)
+        private void CompareFiles(Manifest manifest, PatchState previous, UpdateResult result, PatchState newState)
         {
             _plan.Clear();
             int total = manifest.Files.Count;
@@ -559,7 +559,7 @@ namespace LauncherNet.Patch
             catch (UnauthorizedAccessException) { return null; }
         }
 
-        private static void CollectDeletes(PatchCore.Manifest manifest, PatchState previous, UpdateResult result, ISet<string> skippedByPlatform)
+        private static void CollectDeletes(Manifest manifest, PatchState previous, UpdateResult result, ISet<string> skippedByPlatform)
         {
             // Only files recorded in the previous state can be deleted. Files the patcher never
             // installed are never removed.
@@ -955,7 +955,7 @@ namespace LauncherNet.Patch
             {
                 // For example, ReadOnly|Archive becomes Archive. ReadOnly alone becomes Normal,
                 // because an attribute value of zero is not accepted.
-                var cleared = attr & ~(FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System);
+                var cleared = attr & ~blocking;
                 File.SetAttributes(path, cleared == 0 ? FileAttributes.Normal : cleared);
             }
         }
@@ -1018,7 +1018,7 @@ namespace LauncherNet.Patch
         }
 
         /// <summary>묶음으로 받을지 정하고, 그 이유를 결과에 남긴다.</summary>
-        private bool DecidePack(PatchCore.Manifest manifest, UpdateResult result)
+        private bool DecidePack(Manifest manifest, UpdateResult result)
         {
             result.PackThresholdUsed = PackThreshold;
             result.UsedPack = false;
@@ -1100,7 +1100,7 @@ namespace LauncherNet.Patch
         }
 
         /// <summary>묶음 단계. 실패하면 (취소가 아닌 한) 남은 파일을 낱개로 받도록 넘어간다.</summary>
-        private void RunPackPhase(PatchCore.Manifest manifest, UpdateResult result)
+        private void RunPackPhase(Manifest manifest, UpdateResult result)
         {
             _downloadFloor = PctCompareEnd;
             try
@@ -1126,7 +1126,7 @@ namespace LauncherNet.Patch
         /// Downloads every part in parallel, then extracts only the files that need updating.
         /// Anything that does not match is left to the loose phase.
         /// </summary>
-        private void PackPhaseCore(PatchCore.Manifest manifest, UpdateResult result)
+        private void PackPhaseCore(Manifest manifest, UpdateResult result)
         {
             ThrowIfTerminated();
             var packs = manifest.Packs;

@@ -110,7 +110,7 @@ namespace LauncherNet.Ui
         /// <summary>사용법의 매개변수를 공백을 지킨 문자열로 다시 합친다.</summary>
         public static string JoinExtraArgs(string[] args, int start)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             // A start at or past args.Length gives "".
             for (int i = start; i < args.Length; i++)
             {
